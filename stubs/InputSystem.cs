@@ -71,7 +71,7 @@ namespace UnityEngine.InputSystem
     {
         private readonly List<InputAction> _actions = new();
 
-        public InputActionMap(string name) => this.name = name;
+        internal InputActionMap(string name) => this.name = name;
 
         public string name { get; }
 
@@ -114,7 +114,12 @@ namespace UnityEngine.InputSystem
 
         public IReadOnlyList<InputActionMap> actionMaps => _maps;
 
-        internal void AddActionMap(InputActionMap map) => _maps.Add(map);
+        public InputActionMap AddActionMap(string name)
+        {
+            var map = new InputActionMap(name);
+            _maps.Add(map);
+            return map;
+        }
 
         public InputAction? FindAction(string actionName, bool throwIfNotFound = false)
             => _maps.Select(map => map.FindAction(actionName)).FirstOrDefault(action => action != null)
@@ -126,20 +131,18 @@ namespace UnityEngine.InputSystem
         internal static readonly HashSet<string> PressedThisFrame = new(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>The game's project-wide actions: a Player map holding Jump.</summary>
-        public static InputActionAsset actions { get; } = CreateGameActions();
+        public static InputActionAsset actions { get; set; } = CreateGameActions();
 
         internal static bool IsPressed(string? path) => !string.IsNullOrEmpty(path) && PressedThisFrame.Contains(path!);
 
         private static InputActionAsset CreateGameActions()
         {
-            var player = new InputActionMap("Player");
+            var asset = new InputActionAsset();
+            var player = asset.AddActionMap("Player");
             var jump = player.AddAction("Jump", InputActionType.Button);
             jump.AddBinding("<Keyboard>/space", groups: "Keyboard&Mouse");
             jump.AddBinding("<Gamepad>/buttonSouth", groups: "Gamepad");
             player.Enable();
-
-            var asset = new InputActionAsset();
-            asset.AddActionMap(player);
             return asset;
         }
     }

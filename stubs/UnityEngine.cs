@@ -16,7 +16,7 @@ namespace UnityEngine
 
         public Object() => Live.Add(this);
 
-        public string name { get; set; } = string.Empty;
+        public virtual string name { get; set; } = string.Empty;
 
         public static bool operator ==(Object? a, Object? b)
         {
@@ -195,7 +195,6 @@ namespace UnityEngine
         {
             var component = (Component)Activator.CreateInstance(type, true)!;
             component.gameObject = this;
-            component.name = name;
             components.Add(component);
             return component;
         }
@@ -267,6 +266,12 @@ namespace UnityEngine
         }
 
         public Transform transform => gameObject.transform;
+
+        public override string name
+        {
+            get => gameObject.name;
+            set => gameObject.name = value;
+        }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
 

@@ -79,8 +79,8 @@ internal static class ScoreboardAction
                 host.Disable();
             }
 
-            string keyboardPath = NormalizePath(_config?.KeyboardHoldPath.Value, "<Keyboard>/z");
-            string gamepadPath = NormalizePath(_config?.ControllerHoldPath.Value, "<Gamepad>/select");
+            string keyboardPath = NormalizePath(_config?.KeyboardHoldPath.Value, string.Empty);
+            string gamepadPath = NormalizePath(_config?.ControllerHoldPath.Value, string.Empty);
 
             var action = host.AddAction(ActionName, InputActionType.Button);
             if (keyboardPath.Length > 0)
