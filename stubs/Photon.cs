@@ -25,9 +25,7 @@ namespace Photon.Pun
 
     public enum RpcTarget
     {
-        All,
-        Others,
-        MasterClient
+        All
     }
 
     public static class PhotonNetwork
@@ -45,7 +43,7 @@ namespace Photon.Pun
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            foreach (var component in gameObject.GetComponentsInChildren<MonoBehaviour>(true).Where(c => c.gameObject == gameObject))
+            foreach (var component in gameObject.components.OfType<MonoBehaviour>().ToList())
             {
                 var method = component.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 method?.Invoke(component, parameters);

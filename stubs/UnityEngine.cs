@@ -580,10 +580,8 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; } = null!;
 
-        public Rect rect { get; private set; }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-            => new() { texture = texture, rect = rect };
+            => new() { texture = texture };
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
             => Create(texture, rect, pivot, pixelsPerUnit);

@@ -113,10 +113,6 @@ namespace UnityEngine.UI
     {
     }
 
-    public class VerticalLayoutGroup : LayoutGroup
-    {
-    }
-
     public static class LayoutRebuilder
     {
         public static void ForceRebuildLayoutImmediate(RectTransform? layoutRoot)
