@@ -260,7 +260,7 @@ internal sealed class ScoreboardExtensionCells
         rect.offsetMax = new Vector2(-4f, 18f);
     }
 
-    private static void ApplySlot(RectTransform rect, ScoreboardLayout.Slot slot, float leftPad)
+    internal static void ApplySlot(RectTransform rect, ScoreboardLayout.Slot slot, float leftPad)
     {
         rect.anchorMin = new Vector2(slot.Min, 0f);
         rect.anchorMax = new Vector2(slot.Max, 1f);
