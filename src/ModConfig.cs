@@ -3,8 +3,7 @@ using BepInEx.Configuration;
 namespace PeakScoreboard;
 
 /// <summary>
-/// Strategy: Creation
-/// Responsibility: Load and share design-time BepInEx configuration values.
+/// Loads and shares the plug-in's BepInEx configuration values.
 /// </summary>
 internal sealed class ModConfig
 {
