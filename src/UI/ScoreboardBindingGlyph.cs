@@ -46,7 +46,7 @@ internal sealed class ScoreboardBindingGlyph : MonoBehaviour
             return;
         }
 
-        handler.InputSchemeChanged += OnDeviceChange;
+        handler.InputSchemeChanged += OnInputSchemeChanged;
         _subscribed = true;
     }
 
@@ -60,13 +60,13 @@ internal sealed class ScoreboardBindingGlyph : MonoBehaviour
         var handler = RetrievableResourceSingleton<InputHandler>.Instance;
         if (handler != null)
         {
-            handler.InputSchemeChanged -= OnDeviceChange;
+            handler.InputSchemeChanged -= OnInputSchemeChanged;
         }
 
         _subscribed = false;
     }
 
-    private void OnDeviceChange(InputScheme scheme)
+    private void OnInputSchemeChanged(InputScheme scheme)
         => Refresh(scheme);
 
     internal void Refresh(InputScheme scheme)
@@ -79,7 +79,7 @@ internal sealed class ScoreboardBindingGlyph : MonoBehaviour
         try
         {
             var bindingPath = InputSpriteData.GetBindingPath(
-                "Scoreboard", scheme, out _);
+                ScoreboardAction.ActionName, scheme, out _);
 
             var spriteData = SingletonAsset<InputSpriteData>.Instance;
             if (spriteData == null)

@@ -205,9 +205,9 @@ internal sealed class ScoreboardExtensionCells
                 _parent,
                 _font,
                 string.Empty);
-            var labelRect = button.GetComponentInChildren<TextMeshProUGUI>();
+            var label = button.GetComponentInChildren<TextMeshProUGUI>();
             _actionButtons.Add(button);
-            _actionLabels.Add(labelRect);
+            _actionLabels.Add(label);
             if (_header)
             {
                 button.gameObject.SetActive(false);
