@@ -63,7 +63,7 @@ internal sealed class ScoreboardLayout
             extensionWeight += Mathf.Max(0.25f, columns[index].WidthWeight) * ExtensionUnitWeight;
         }
 
-        var actionWeight = ActionBaseWeight + rowActions.Count * ExtensionUnitWeight;
+        var actionWeight = ActionBaseWeight + rowActions.Count * ActionExtraWeight;
         var totalWeight = BuiltInTotalWeight + extensionWeight + actionWeight;
         if (totalWeight <= 0f)
         {
