@@ -14,11 +14,11 @@ using static PeakScoreboard.Tests.Game;
 
 namespace PeakScoreboard.Tests;
 
-/// <summary>One test a job (J1 to J9 in gaps.md), through Plugin as BepInEx and the game join it.</summary>
+/// <summary>One test a job, through Plugin as BepInEx and the game join it.</summary>
 public class JobTests
 {
     [Fact]
-    public void J1_Load_binds_settings_registers_the_action_and_patches()
+    public void Load_binds_settings_registers_the_action_and_patches()
     {
         Load();
 
@@ -38,7 +38,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J2_Attach_builds_the_hidden_board_under_the_GUIManager_and_again_after_it_is_destroyed()
+    public void Attach_builds_the_hidden_board_under_the_GUIManager_and_again_after_it_is_destroyed()
     {
         NewRound();
         var first = Board;
@@ -53,7 +53,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J3_Toggle_opens_on_the_binding_and_closes_by_binding_Close_and_the_games_cancel()
+    public void Toggle_opens_on_the_binding_and_closes_by_binding_Close_and_the_games_cancel()
     {
         NewRound();
         Spawn("Ana", 1, local: true);
@@ -77,7 +77,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J4_Board_shows_a_row_per_scout_with_its_values_and_refreshes()
+    public void Board_shows_a_row_per_scout_with_its_values_and_refreshes()
     {
         NewRound();
         var ana = Spawn("Ana", 1, local: true);
@@ -118,7 +118,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J5_Run_stats_add_distance_keep_the_best_height_and_count_deaths()
+    public void Run_stats_add_distance_keep_the_best_height_and_count_deaths()
     {
         NewRound();
         var ana = Spawn("Ana", 1, local: true);
@@ -139,7 +139,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J6_Respawn_revives_a_dead_scout_beside_the_host_and_a_client_cannot()
+    public void Respawn_revives_a_dead_scout_beside_the_host_and_a_client_cannot()
     {
         NewRound();
         var ana = Spawn("Ana", 1, local: true, at: new Vector3(10f, 20f, 30f));
@@ -164,7 +164,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J7_Controls_page_gets_a_Scoreboard_row_per_column_with_the_schemes_glyph()
+    public void Controls_page_gets_a_Scoreboard_row_per_column_with_the_schemes_glyph()
     {
         NewRound();
         var page = ControlsPage(new[] { "RebindButton_Jump_KB" }, new[] { "RebindButton_Jump_GP" });
@@ -182,7 +182,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J8_Binding_sync_writes_rebinds_to_the_config_and_applies_config_changes_live()
+    public void Binding_sync_writes_rebinds_to_the_config_and_applies_config_changes_live()
     {
         var keyboard = Setting<string>("Controls", "KeyboardHoldPath");
         var gamepad = Setting<string>("Controls", "ControllerHoldPath");
@@ -206,7 +206,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J9_Extension_columns_and_actions_show_in_the_header_and_every_row()
+    public void Extension_columns_and_actions_show_in_the_header_and_every_row()
     {
         NewRound();
         Spawn("Ana", 1, local: true);

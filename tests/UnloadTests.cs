@@ -7,12 +7,12 @@ using static PeakScoreboard.Tests.Game;
 
 namespace PeakScoreboard.Tests;
 
-/// <summary>J10 Unload; its collection runs last, as the game's quit does.</summary>
+/// <summary>Unload; its collection runs last, as the game's quit does.</summary>
 [Collection("~ Unload")]
 public class UnloadTests
 {
     [Fact]
-    public void J10_Unload_destroys_the_board_and_removes_the_patches()
+    public void Unload_destroys_the_board_and_removes_the_patches()
     {
         NewRound();
         Spawn("Ana", 1, local: true);
